@@ -81,7 +81,24 @@ internal static class ErrorDetails
     /// </summary>
     private static string Clean(string message)
     {
-        string normalized = string.Join(' ', message.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+        string normalized = string.Join(' ', message.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries).Select(part => part.Trim()).Where(part => part.Length > 0));
         return string.IsNullOrWhiteSpace(normalized) ? "Windows не передала подробное описание." : normalized;
+    }
+}
+
+/// <summary>
+/// .NET Framework's HttpRequestException has no StatusCode, so the status travels in its Data.
+/// </summary>
+internal static class HttpRequestExceptionStatus
+{
+    extension(HttpRequestException error)
+    {
+        internal System.Net.HttpStatusCode? StatusCode => error.Data["StatusCode"] as System.Net.HttpStatusCode?;
+
+        internal HttpRequestException WithStatus(System.Net.HttpStatusCode status)
+        {
+            error.Data["StatusCode"] = status;
+            return error;
+        }
     }
 }

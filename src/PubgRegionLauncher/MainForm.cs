@@ -18,6 +18,12 @@ public sealed class MainForm : Form
     /// `Single` throws unless exactly one tile is checked. The constructor checks one before any
     /// handler can read this.
     /// </summary>
+    /// <summary>
+    /// Mono's Windows Forms has no Control.DeviceDpi. With system DPI awareness it equals the system
+    /// DPI that AutoScaleMode.Dpi scales to.
+    /// </summary>
+    private new int DeviceDpi => (int)Math.Round(CurrentAutoScaleDimensions.Width);
+
     private RegionOption SelectedRegion => regionTiles.Single(tile => tile.Checked).Option;
     private readonly List<RegionTile> regionTiles = [];
     private readonly ActionButton launch = new()
@@ -201,10 +207,9 @@ public sealed class MainForm : Form
                 Math.Max(minimumHeight, viewport.ClientSize.Height));
         }
         viewport.SizeChanged += (_, _) => updateLayout();
-        // Recomputed on handle creation and DPI change as well, since `DeviceDpi` and the client
-        // size change then.
+        // Recomputed on handle creation as well, since the client size changes then. With system
+        // DPI awareness the DPI stays fixed while the program runs, so no DPI change event is needed.
         viewport.HandleCreated += (_, _) => updateLayout();
-        viewport.DpiChangedAfterParent += (_, _) => updateLayout();
         main.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         main.RowStyles.Add(new RowStyle(SizeType.Absolute, 65));
         main.RowStyles.Add(new RowStyle(SizeType.Absolute, 330));
@@ -459,7 +464,7 @@ public sealed class MainForm : Form
             case "error":
                 // A synthetic 503 makes the preview show the same text `ErrorDetails` produces for
                 // that failure.
-                var failure = ErrorDetails.Describe(new HttpRequestException("Service unavailable", null, System.Net.HttpStatusCode.ServiceUnavailable));
+                var failure = ErrorDetails.Describe(new HttpRequestException("Service unavailable").WithStatus(System.Net.HttpStatusCode.ServiceUnavailable));
                 SetStatus(failure.Title, failure.DisplayText, Theme.Error);
                 break;
             // Reached after the selection and busy state have already been changed.
@@ -506,13 +511,21 @@ public sealed class MainForm : Form
 
     private async Task RefreshPingsPeriodicallyAsync()
     {
-        using var timer = new PeriodicTimer(TimeSpan.FromSeconds(10));
+        // .NET Framework has no PeriodicTimer: each wait ends at the next multiple of 10 s since the
+        // start, as its ticks did.
+        var clock = Stopwatch.StartNew();
+        var period = TimeSpan.FromSeconds(10).Ticks;
+        async Task<bool> WaitForNextTickAsync(CancellationToken token)
+        {
+            await Task.Delay(TimeSpan.FromTicks(period - clock.Elapsed.Ticks % period), token);
+            return true;
+        }
         try
         {
             // The first measurement runs immediately. Later ones follow every 10 s until the form
             // closes, when `WaitForNextTickAsync` throws and the loop ends silently.
             await MeasurePingsQuietlyAsync();
-            while (await timer.WaitForNextTickAsync(lifetime.Token))
+            while (await WaitForNextTickAsync(lifetime.Token))
                 await MeasurePingsQuietlyAsync();
         }
         catch (OperationCanceledException) when (lifetime.IsCancellationRequested)

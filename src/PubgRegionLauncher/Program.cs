@@ -168,7 +168,7 @@ public static class LauncherCore {
         var marker = System.Text.Encoding.Unicode.GetBytes("-LobbyUrl=");
         var buffer = new byte[(1 << 18) + marker.Length];
         var retained = 0;
-        await using var file = File.OpenRead(path);
+        using var file = File.OpenRead(path);
         int read;
         while ((read = await file.ReadAsync(((Memory<byte>)buffer).Slice(retained), token)) > 0) {
             var available = retained + read;
@@ -234,7 +234,7 @@ public static class LauncherCore {
             // Reaching the same absolute URI twice means a loop.
             if (!visited.Add(uri.AbsoluteUri)) throw new InvalidDataException("Обнаружен цикл перенаправлений официального лобби.");
             using var response = await client.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, operation.Token);
-            if (response.StatusCode is System.Net.HttpStatusCode.MovedPermanently or System.Net.HttpStatusCode.Found or System.Net.HttpStatusCode.SeeOther or System.Net.HttpStatusCode.TemporaryRedirect or System.Net.HttpStatusCode.PermanentRedirect) {
+            if (response.StatusCode is System.Net.HttpStatusCode.MovedPermanently or System.Net.HttpStatusCode.Found or System.Net.HttpStatusCode.SeeOther or System.Net.HttpStatusCode.TemporaryRedirect or (System.Net.HttpStatusCode)308) {
                 if (redirects == 5) throw new InvalidDataException("Официальное лобби выполнило слишком много перенаправлений. Повторите проверку позже.");
                 var location = response.Headers.Location;
                 // A relative Location resolves against the current URI.
@@ -243,7 +243,7 @@ public static class LauncherCore {
                 uri = next;
                 continue;
             }
-            if (response.StatusCode != System.Net.HttpStatusCode.OK) throw new HttpRequestException("Официальное лобби недоступно: HTTP " + (int)response.StatusCode + " при загрузке " + uri.AbsolutePath + ".", null, response.StatusCode);
+            if (response.StatusCode != System.Net.HttpStatusCode.OK) throw new HttpRequestException("Официальное лобби недоступно: HTTP " + (int)response.StatusCode + " при загрузке " + uri.AbsolutePath + ".").WithStatus(response.StatusCode);
             var body = uri;
             return (body, await ReadOfficialBodyAsync(response, operation.Token));
         }
@@ -255,7 +255,7 @@ public static class LauncherCore {
         const int limit = 12 << 20;
         // Content-Length may be absent, so the streamed byte count is checked as well.
         if (response.Content.Headers.ContentLength is > limit) throw new InvalidDataException("Размер интерфейса превышает ожидаемый.");
-        await using Stream stream = await response.Content.ReadAsStreamAsync(token);
+        using Stream stream = await response.Content.ReadAsStreamAsync(token);
         using var memory = new MemoryStream();
         var buffer = new byte[1 << 16];
         int read;
@@ -266,7 +266,7 @@ public static class LauncherCore {
         return System.Text.Encoding.UTF8.GetString(memory.ToArray());
     }
 
-    public static void Launch(Installation installation, RegionOption region, LobbySupport support) {
+    public static void Launch(Installation installation, RegionOption region, LobbySupport? support) {
         // Refuses to launch while any of the game's processes exists.
         if (GameIsRunning()) throw new InvalidOperationException("Закройте PUBG перед выбором региона.");
         // ArgumentList passes each argument separately, so the lobby URL needs no manual quoting.

@@ -7,6 +7,9 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Security;
 
 namespace PubgRegionLauncher;
 
@@ -29,7 +32,7 @@ internal static class UpdateService
         // Manifests are capped at 64 KiB. This header check rejects early, and the loop check
         // covers a missing or understated Content-Length.
         if (response.Content.Headers.ContentLength > 64 * 1024) return null;
-        await using Stream stream = await response.Content.ReadAsStreamAsync(token);
+        using Stream stream = await response.Content.ReadAsStreamAsync(token);
         using MemoryStream buffer = new();
         byte[] chunk = new byte[8192];
         int read;
@@ -65,10 +68,17 @@ internal static class UpdateService
             return false;
         }
         try {
-            using ECDsa key = ECDsa.Create();
-            // Comparing read with the key length rejects a key blob with trailing bytes.
-            key.ImportSubjectPublicKeyInfo(publicKey, out int read);
-            return read == publicKey.Length && key.VerifyData(SigningPayload(manifest), Convert.FromBase64String(manifest.Signature), HashAlgorithmName.SHA256);
+            // Mono has no ECDsa, so BouncyCastle verifies. CreateKey rejects a key blob with trailing
+            // bytes, and PLAIN-ECDSA takes the r||s signature form.
+            if (PublicKeyFactory.CreateKey(publicKey) is not ECPublicKeyParameters key) return false;
+            ISigner verifier = SignerUtilities.GetSigner("SHA-256withPLAIN-ECDSA");
+            verifier.Init(false, key);
+            byte[] payload = SigningPayload(manifest);
+            verifier.BlockUpdate(payload, 0, payload.Length);
+            return verifier.VerifySignature(Convert.FromBase64String(manifest.Signature));
+        } catch (Exception error) when (error is ArgumentException or IOException or SecurityUtilityException) {
+            // BouncyCastle's ways of refusing a malformed key.
+            return false;
         } catch (CryptographicException) {
             return false;
         } catch (FormatException) {
@@ -110,15 +120,15 @@ internal static class UpdateService
         using HttpClient client = new(handler) { Timeout = TimeSpan.FromMinutes(5) };
         using HttpResponseMessage response = await client.GetAsync(manifest.Url, HttpCompletionOption.ResponseHeadersRead, token);
         if (response.StatusCode != HttpStatusCode.OK) {
-            throw new HttpRequestException($"Сервер обновлений вернул HTTP {(int)response.StatusCode}.", null, response.StatusCode);
+            throw new HttpRequestException($"Сервер обновлений вернул HTTP {(int)response.StatusCode}.").WithStatus(response.StatusCode);
         }
         // A missing Content-Length is allowed; the copy loop then enforces the signed size.
         if (response.Content.Headers.ContentLength is { } expectedLength && expectedLength != manifest.Size) {
             throw new InvalidDataException("Размер обновления не совпадает с подписанным манифестом.");
         }
         try {
-            await using (Stream source = await response.Content.ReadAsStreamAsync(token))
-            await using (FileStream destination = new(temporary, FileMode.Create, FileAccess.Write, FileShare.None, 65536, FileOptions.SequentialScan | FileOptions.Asynchronous)) {
+            using (Stream source = await response.Content.ReadAsStreamAsync(token))
+            using (FileStream destination = new(temporary, FileMode.Create, FileAccess.Write, FileShare.None, 65536, FileOptions.SequentialScan | FileOptions.Asynchronous)) {
                 byte[] buffer = new byte[65536];
                 long copied = 0;
                 int read;
@@ -143,7 +153,7 @@ internal static class UpdateService
         }
         // The new build gets this process's path and id, and waits up to 60 s for this process to
         // exit before overwriting it.
-        string currentProcess = Environment.ProcessPath ?? throw new InvalidOperationException("Не удалось определить путь программы.");
+        string currentProcess = Application.ExecutablePath ?? throw new InvalidOperationException("Не удалось определить путь программы.");
         ProcessStartInfo startInfo = new(target) {
             UseShellExecute = false,
             WorkingDirectory = directory,
@@ -156,7 +166,7 @@ internal static class UpdateService
     internal static async Task VerifyAndCommitAsync(string temporary, string destination, string expectedSha256, CancellationToken token)
     {
         string actual;
-        await using (FileStream downloaded = File.OpenRead(temporary)) {
+        using (FileStream downloaded = File.OpenRead(temporary)) {
             byte[] hash = await SHA256.HashDataAsync(downloaded, token);
             actual = Convert.ToHexString(hash);
         }
@@ -177,7 +187,7 @@ internal static class UpdateService
     internal static int ApplyAndRestart(string targetArgument, string processIdArgument)
     {
         try {
-            string current = Environment.ProcessPath ?? throw new InvalidOperationException("Не найден файл обновления.");
+            string current = Application.ExecutablePath ?? throw new InvalidOperationException("Не найден файл обновления.");
             string target = Path.GetFullPath(targetArgument);
             // Only an existing .exe that is not this running file may be overwritten.
             if (!File.Exists(target)
@@ -206,7 +216,7 @@ internal static class UpdateService
             Process.Start(startInfo)?.Dispose();
             return 0;
         } catch (Exception ex) {
-            try { File.WriteAllText(Path.Combine(Path.GetDirectoryName(Environment.ProcessPath)!, "update-error.txt"), ex.Message); } catch { }
+            try { File.WriteAllText(Path.Combine(Path.GetDirectoryName(Application.ExecutablePath)!, "update-error.txt"), ex.Message); } catch { }
             return 1;
         }
     }
