@@ -5,6 +5,6 @@ internal static class ApplicationConfiguration {
     public static void Initialize() {
         System.Windows.Forms.Application.EnableVisualStyles();
         System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
-        // .NET Framework has no SetHighDpiMode: App.config sets DpiAwareness to SystemAware.
+        // .NET Framework has no SetHighDpiMode: app.manifest declares system DPI awareness.
     }
 }
