@@ -396,7 +396,7 @@ public sealed class MainForm : Form
                 throw new InvalidOperationException("PUBG уже запущен. Закройте игру перед выбором региона.");
 
             Installation installation = LauncherCore.DetectInstallation()
-                ?? throw new InvalidOperationException("Не удалось найти Steam и установленный PUBG. Проверьте установку через Steam.");
+                ?? throw new InvalidOperationException("Steam и установленный PUBG не найдены. Проверьте установку через Steam.");
             SetStatus("Проверяю совместимость…", "Проверяю установленную игру и возможность выбора региона.", Theme.Orange);
 
             LobbySupport? probe = null;

@@ -183,7 +183,7 @@ public static class LauncherCore {
 
     public static async Task<LobbySupport> ProbeAsync(Installation installation, CancellationToken token) {
         // The local check runs first, so an unsupported build causes no network request.
-        if (!await HasLobbyArgumentAsync(installation.GameExe, token)) throw new InvalidDataException("В установленной сборке не найден параметр запуска лобби.");
+        if (!await HasLobbyArgumentAsync(installation.GameExe, token)) throw new InvalidDataException("В установленной сборке не найден параметр запуска лобби -LobbyUrl.");
         // Redirects are followed manually in ReadOfficialAsync so that every hop is checked
         // against the official host.
         using var handler = new HttpClientHandler {

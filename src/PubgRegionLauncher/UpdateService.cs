@@ -200,7 +200,8 @@ internal static class UpdateService
             if (int.TryParse(processIdArgument, out int parentId)) {
                 try {
                     using Process parent = Process.GetProcessById(parentId);
-                    if (!parent.WaitForExit(60_000)) throw new TimeoutException("Программа не завершилась за отведённое время.");
+                    // Polled, because Mono's WaitForExit does not wait for a process it did not start.
+                    if (!SpinWait.SpinUntil(() => parent.HasExited, 60_000)) throw new TimeoutException("Программа не завершилась за отведённое время.");
                 } catch (ArgumentException) {
                 }
             }
