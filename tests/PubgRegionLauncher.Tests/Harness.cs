@@ -28,12 +28,14 @@ internal static class Harness
     internal static string[] LogLines(string name, int skip = 0) =>
         File.Exists(Path.Combine(StandIns, name)) ? File.ReadAllLines(Path.Combine(StandIns, name)).Skip(skip).ToArray() : [];
 
-    internal static int RunProgram(string program, params string[] arguments) => RunProgram(program, null, arguments);
+    internal static int RunProgram(string program, params string[] arguments) => Run("mono", null, [program, .. arguments]);
 
-    internal static int RunProgram(string program, string? home, params string[] arguments)
+    /// <summary>
+    /// Runs a command to its end; home, when given, replaces HOME for it.
+    /// </summary>
+    internal static int Run(string file, string? home, params string[] arguments)
     {
-        var startInfo = new ProcessStartInfo("mono") { UseShellExecute = false };
-        startInfo.Arguments = string.Join(" ", new[] { program }.Concat(arguments).Select(argument => "\"" + argument + "\""));
+        var startInfo = new ProcessStartInfo(file, string.Join(" ", arguments.Select(argument => "\"" + argument + "\""))) { UseShellExecute = false };
         if (home is not null) startInfo.EnvironmentVariables["HOME"] = home;
         using var process = Process.Start(startInfo)!;
         Assert.True(process.WaitForExit(120_000), "The program did not finish.");

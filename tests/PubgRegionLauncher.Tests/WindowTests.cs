@@ -142,12 +142,12 @@ public sealed class WindowTests
     }
 
     [Fact]
-    public void TheFirstRunIsReportedOnceAndNotAgain()
+    public async Task TheFirstRunIsReportedOnceAndNotAgain()
     {
         Harness.FreshSettings();
         var reports = Harness.LogLines("stats.log").Length;
-        PrivateStatistics.ReportFirstRunAsync(CancellationToken.None).GetAwaiter().GetResult();
-        PrivateStatistics.ReportFirstRunAsync(CancellationToken.None).GetAwaiter().GetResult();
+        await PrivateStatistics.ReportFirstRunAsync(CancellationToken.None);
+        await PrivateStatistics.ReportFirstRunAsync(CancellationToken.None);
         Assert.Equal("{\"event\":\"first_run\",\"region\":null,\"errorCode\":null,\"version\":\"1.0.0\"}", Assert.Single(Harness.LogLines("stats.log", reports)));
     }
 }
