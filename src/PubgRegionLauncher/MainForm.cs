@@ -15,15 +15,15 @@ public sealed class MainForm : Form
     private static extern int DwmSetWindowAttribute(nint hwnd, int attribute, ref int value, int size);
 
     /// <summary>
-    /// `Single` throws unless exactly one tile is checked. The constructor checks one before any
-    /// handler can read this.
-    /// </summary>
-    /// <summary>
     /// Mono's Windows Forms has no Control.DeviceDpi. With system DPI awareness it equals the system
     /// DPI that AutoScaleMode.Dpi scales to.
     /// </summary>
     private new int DeviceDpi => (int)Math.Round(CurrentAutoScaleDimensions.Width);
 
+    /// <summary>
+    /// `Single` throws unless exactly one tile is checked. The constructor checks one before any
+    /// handler can read this.
+    /// </summary>
     private RegionOption SelectedRegion => regionTiles.Single(tile => tile.Checked).Option;
     private readonly List<RegionTile> regionTiles = [];
     private readonly ActionButton launch = new()
