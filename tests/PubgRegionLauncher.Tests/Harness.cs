@@ -74,7 +74,7 @@ internal static class Harness
             catch (Exception exception) { failure = exception; }
             finally { done.Set(); }
         });
-        done.Wait();
+        Assert.True(done.Wait(TimeSpan.FromMinutes(5)), "The window test did not finish.");
         if (failure is not null) ExceptionDispatchInfo.Capture(failure).Throw();
     }
 
