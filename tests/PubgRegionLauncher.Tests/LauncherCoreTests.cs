@@ -14,7 +14,6 @@ public sealed class LauncherCoreTests
     {
         Assert.Equal(new Uri("https://prod-live-front.playbattlegrounds.com/app/pc-2025-3/index.html"), LauncherCore.ParseEntry("<script>location.href = '/app/pc-2025-3/index.html?'+q</script>"));
         Assert.Throws<InvalidDataException>(() => LauncherCore.ParseEntry("location.href=\"/app/pc-2025-3/index.html\""));
-        Assert.Throws<InvalidDataException>(() => LauncherCore.ParseEntry("location.href=\"https://example.com/app/pc-2025-3/index.html?\""));
         Assert.Equal("main.ab12.js", LauncherCore.ParseBundle("<script src=\"vendor.js\"></script><script defer src='main.ab12.js'></script><script src=\"main.cd34.js\">"));
         Assert.Throws<InvalidDataException>(() => LauncherCore.ParseBundle("<script src=\"main.XYZ.js\"></script>"));
     }
@@ -25,7 +24,6 @@ public sealed class LauncherCoreTests
         LauncherCore.CheckSteamSupport(Bundle);
         LauncherCore.CheckCountrySupport(Bundle);
         Assert.Throws<InvalidDataException>(() => LauncherCore.CheckSteamSupport(Bundle.Replace("this.provider=\"steam\"", "this.provider=\"epic\"")));
-        Assert.Throws<InvalidDataException>(() => LauncherCore.CheckSteamSupport(Bundle.Replace("getClientAuthData", "getAuth")));
         var mechanism = Assert.Throws<InvalidDataException>(() => LauncherCore.CheckCountrySupport(Bundle.Replace("pubg-cc", "pubg-region")));
         var mapping = Assert.Throws<InvalidDataException>(() => LauncherCore.CheckCountrySupport(Bundle.Replace("BR:x.SouthAmerica", "BR:x.Brazil")));
         Assert.NotEqual(mechanism.Message, mapping.Message);

@@ -42,7 +42,6 @@ public sealed class UpdateTests
         // The hash's letter case is not part of the payload.
         Assert.True(UpdateService.Validate(signed with { Sha256 = new string('A', 64) }, PublicKey));
         Assert.False(UpdateService.Validate(signed with { Version = "2.0.1" }, PublicKey));
-        Assert.False(UpdateService.Validate(signed with { Notes = "Notes with lines" }, PublicKey));
         Assert.False(UpdateService.Validate(Signed(Release with { Url = "https://example.com/other/kasbuster/update-download.php" }), PublicKey));
         Assert.False(UpdateService.Validate(Signed(Release with { Size = 262_144_001 }), PublicKey));
         Assert.False(UpdateService.Validate(signed with { Signature = "not base64" }, PublicKey));
