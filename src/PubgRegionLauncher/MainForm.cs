@@ -568,6 +568,8 @@ public sealed class MainForm : Form
 
     private async Task CheckForUpdatesQuietlyAsync()
     {
+        // Busy is cleared only if this method set it, so a running check or launch keeps it.
+        var updating = false;
         try
         {
             var release = await UpdateService.CheckAsync(lifetime.Token);
@@ -583,7 +585,10 @@ public sealed class MainForm : Form
                     MessageBoxDefaultButton.Button1) != DialogResult.Yes)
                 return;
 
-            SetBusy(true);
+            // Waits for a running check or launch to end, so the update never replaces the EXE
+            // while it runs, and the two never share the busy state.
+            while (busy) await Task.Delay(100, lifetime.Token);
+            SetBusy(updating = true);
             SetStatus("Скачиваю обновление…", $"Проверяю подпись и контрольную сумму версии {release.Version}.", Theme.Orange);
             // The service handles download, verification, replacement and restart. This instance
             // only closes once it returns.
@@ -601,7 +606,7 @@ public sealed class MainForm : Form
         }
         finally
         {
-            if (!IsDisposed) SetBusy(false);
+            if (updating && !IsDisposed) SetBusy(false);
         }
     }
 
