@@ -588,7 +588,8 @@ public sealed class MainForm : Form
             // Waits for a running check or launch to end, so the update never replaces the EXE
             // while it runs, and the two never share the busy state.
             while (busy) await Task.Delay(100, lifetime.Token);
-            SetBusy(updating = true);
+            SetBusy(true);
+            updating = true;
             SetStatus("Скачиваю обновление…", $"Проверяю подпись и контрольную сумму версии {release.Version}.", Theme.Orange);
             // The service handles download, verification, replacement and restart. This instance
             // only closes once it returns.
