@@ -5,7 +5,7 @@ using System.Text.Json;
 namespace PubgRegionLauncher.Tests;
 
 /// <summary>
-/// The command-line modes, run as a user runs them (jobs 9 to 11).
+/// The command-line modes, run as a user runs them.
 /// </summary>
 public sealed class ProgramTests
 {

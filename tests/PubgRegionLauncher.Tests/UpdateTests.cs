@@ -8,7 +8,7 @@ using Org.BouncyCastle.X509;
 namespace PubgRegionLauncher.Tests;
 
 /// <summary>
-/// The update's signature, size and checksum rules (job 8), with a key the test makes.
+/// The update's signature, size and checksum rules, with a key the test makes.
 /// </summary>
 public sealed class UpdateTests
 {

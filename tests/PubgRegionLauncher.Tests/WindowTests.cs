@@ -3,7 +3,7 @@ using System.Diagnostics;
 namespace PubgRegionLauncher.Tests;
 
 /// <summary>
-/// Jobs 1 to 7 through the window, against the stand-ins.
+/// The window as a player uses it, against the stand-ins.
 /// </summary>
 public sealed class WindowTests
 {
