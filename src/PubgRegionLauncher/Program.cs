@@ -244,8 +244,7 @@ public static class LauncherCore {
                 continue;
             }
             if (response.StatusCode != System.Net.HttpStatusCode.OK) throw new HttpRequestException("Официальное лобби недоступно: HTTP " + (int)response.StatusCode + " при загрузке " + uri.AbsolutePath + ".").WithStatus(response.StatusCode);
-            var body = uri;
-            return (body, await ReadOfficialBodyAsync(response, operation.Token));
+            return (uri, await ReadOfficialBodyAsync(response, operation.Token));
         }
         throw new InvalidDataException("Не удалось завершить перенаправление официального лобби.");
     }
