@@ -402,9 +402,9 @@ public sealed class MainForm : Form
             LobbySupport? probe = null;
             if (region.Country != null)
                 probe = await LauncherCore.ProbeAsync(installation, lifetime.Token);
-                // Runs for every region, not only after a probe. The form may have closed during
-                // the await, and later steps touch its controls.
-                if (IsDisposed) return;
+            // Runs for every region, not only after a probe. The form may have closed during
+            // the await, and later steps touch its controls.
+            if (IsDisposed) return;
 
             // Saved only after the running-game, installation and probe checks pass, so a failed
             // check keeps the old choice.
