@@ -72,7 +72,7 @@ internal static class ErrorDetails
         if (error is InvalidDataException) {
             return new("KB-COMPAT-CHANGED", "Интерфейс PUBG изменился", message, "Обновите KAS Buster. До выпуска исправления используйте режим «Автоматически».");
         }
-        return new("KB-UNEXPECTED", "Непредвиденная ошибка", message, $"Повторите действие. Если ошибка повторяется, сообщите автору код и текст из этого блока.");
+        return new("KB-UNEXPECTED", "Непредвиденная ошибка", message, "Повторите действие. Если ошибка повторяется, сообщите автору код и текст из этого блока.");
     }
 
     /// <summary>
