@@ -287,9 +287,9 @@ public sealed class MainForm : Form
         actions.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 46));
         actions.RowStyles.Add(new RowStyle(SizeType.Absolute, 30));
         actions.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
-        var shortcut = MakeLabel("Выберите регион и запустите игру через Steam.", 10F, false, Theme.Muted);
-        actions.Controls.Add(shortcut, 0, 0);
-        actions.SetColumnSpan(shortcut, 2);
+        var hint = MakeLabel("Выберите регион и запустите игру через Steam.", 10F, false, Theme.Muted);
+        actions.Controls.Add(hint, 0, 0);
+        actions.SetColumnSpan(hint, 2);
         launch.Margin = new Padding(0, 0, 10, 0);
         check.Margin = Padding.Empty;
         actions.Controls.Add(launch, 0, 1);
