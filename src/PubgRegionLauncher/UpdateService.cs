@@ -153,11 +153,11 @@ internal static class UpdateService
         }
         // The new build gets this process's path and id, and waits up to 60 s for this process to
         // exit before overwriting it.
-        string currentProcess = Application.ExecutablePath ?? throw new InvalidOperationException("Не удалось определить путь программы.");
+        string currentExecutable = Application.ExecutablePath ?? throw new InvalidOperationException("Не удалось определить путь программы.");
         ProcessStartInfo startInfo = new(target) {
             UseShellExecute = false,
             WorkingDirectory = directory,
-            ArgumentList = { "--apply-update", currentProcess }
+            ArgumentList = { "--apply-update", currentExecutable }
         };
         startInfo.ArgumentList.Add(Environment.ProcessId.ToString(CultureInfo.InvariantCulture));
         Process.Start(startInfo)?.Dispose();
