@@ -4,7 +4,7 @@ using System.Reflection;
 namespace PubgRegionLauncher;
 
 /// <summary>
-/// Private usage statistics: one POST of JSON a report to the statistics API beside the update
+/// Private usage statistics: one JSON POST per report to the statistics API beside the update
 /// API. Failures surface as HttpRequestException, TaskCanceledException or IOException, which
 /// MainForm swallows.
 /// </summary>
